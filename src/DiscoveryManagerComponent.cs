@@ -390,11 +390,11 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
                 return;
             }
 
-            // If the discovery is still starting, mark it stopped and wait a second before disposing.
-            if (discoveryThread.State == DiscoveryState.Starting)
+            // If the discovery is running, mark it stopped and wait a second before disposing.
+            if (discoveryThread.State == DiscoveryState.Active)
             {
                 // The caller is blocked for that full second, so StopDiscovery and OnStop take at
-                // least a second per session still starting.
+                // least a second per running session.
                 discoveryThread.State = DiscoveryState.Stopped;
                 System.Threading.Thread.Sleep(1000);
             }
