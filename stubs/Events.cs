@@ -46,14 +46,12 @@ namespace IXVEVO.Imaging.Wjp.Sdk.Core.Framework
 
         private Queue<Event> events = new Queue<Event>();
 
-        private Thread deliveryThread;
-
         public EventRouter()
         {
-            this.deliveryThread = new Thread(this.Deliver);
-            this.deliveryThread.IsBackground = true;
-            this.deliveryThread.Name = typeof(EventRouter).FullName;
-            this.deliveryThread.Start();
+            Thread deliveryThread = new Thread(this.Deliver);
+            deliveryThread.IsBackground = true;
+            deliveryThread.Name = typeof(EventRouter).FullName;
+            deliveryThread.Start();
         }
 
         public void SubscribeEvent(IEventListener listener, Type eventType)
