@@ -139,11 +139,11 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
 
         internal void OnStartInternal(int maxEventThreads)
         {
+            // One pool, named SLPListenerThreadPool, serves listener events for all sessions; its
+            // size is maxEventThreads. It exists before the first event can arrive.
+            this.processNodeThreadPool = new PerformanceWorkerThreadPool(maxEventThreads, "SLPListenerThreadPool");
             this.eventRouter.SubscribeEvent(this, typeof(EventDiscoveryNodeDiscovered));
             this.eventRouter.SubscribeEvent(this, typeof(EventDiscoveryComplete));
-            // One pool, named SLPListenerThreadPool, serves listener events for all sessions; its
-            // size is maxEventThreads.
-            this.processNodeThreadPool = new PerformanceWorkerThreadPool(maxEventThreads, "SLPListenerThreadPool");
         }
 
         internal void OnStopInternal()
@@ -365,11 +365,15 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
             // not reach running sessions.
             discoveryThread.ThreadPoolSize = this.ThreadPoolSize;
             // Sessions are stored under the Guid's string form once started. Hashtable.Add throws
-            // ArgumentException if that id is already present.
-            discoveryThread.Start();
+            // ArgumentException if that id is already present. The table stays locked until the
+            // session is in it, so its completion cannot be handled before.
+            lock (this.discoveryThreads)
+            {
+                discoveryThread.Start();
 
-            // Place the thread into the hash table.
-            discoveryThreads.Add(discoveryThread.DiscoveryId.ToString(), discoveryThread);
+                // Place the thread into the hash table.
+                discoveryThreads.Add(discoveryThread.DiscoveryId.ToString(), discoveryThread);
+            }
         }
 
         public void StopDiscovery(Guid discoveryId)
@@ -390,8 +394,9 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
                 return;
             }
 
-            // If the discovery is running, mark it stopped and wait a second before disposing.
-            if (discoveryThread.State == DiscoveryState.Active)
+            // If the discovery is running or waiting to run, mark it stopped and wait a second
+            // before disposing.
+            if (discoveryThread.State == DiscoveryState.Active || discoveryThread.State == DiscoveryState.Starting)
             {
                 // The caller is blocked for that full second, so StopDiscovery and OnStop take at
                 // least a second per running session.
@@ -413,14 +418,17 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
             ArrayList threadArray = null;
             Guid[] guidArray = null;
 
-            IDictionaryEnumerator enumerator = this.discoveryThreads.GetEnumerator();
-
-            while (enumerator.MoveNext())
+            lock (this.discoveryThreads)
             {
-                if (threadArray == null)
-                    threadArray = new ArrayList();
+                IDictionaryEnumerator enumerator = this.discoveryThreads.GetEnumerator();
+
+                while (enumerator.MoveNext())
+                {
+                    if (threadArray == null)
+                        threadArray = new ArrayList();
                 
-                threadArray.Add(((DiscoveryThread)enumerator.Value));
+                    threadArray.Add(((DiscoveryThread)enumerator.Value));
+                }
             }
 
             if (threadArray != null)
@@ -554,14 +562,17 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
             DiscoveryThread discoveryThread = null;
 
             // Find the discovery.
-            IDictionaryEnumerator enumerator = this.discoveryThreads.GetEnumerator();
-            while (enumerator.MoveNext())
+            lock (this.discoveryThreads)
             {
-                // Linear scan over all sessions, comparing string keys. Keys are unique, so at
-                // most one entry matches.
-                if (enumerator.Key.ToString().Equals(id))
+                IDictionaryEnumerator enumerator = this.discoveryThreads.GetEnumerator();
+                while (enumerator.MoveNext())
                 {
-                    discoveryThread = (DiscoveryThread)enumerator.Value;
+                    // Linear scan over all sessions, comparing string keys. Keys are unique, so at
+                    // most one entry matches.
+                    if (enumerator.Key.ToString().Equals(id))
+                    {
+                        discoveryThread = (DiscoveryThread)enumerator.Value;
+                    }
                 }
             }
 
@@ -680,7 +691,9 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
 
             // The Hashtable indexer gives null for a missing key, so completion events for unknown
             // sessions are ignored.
-            DiscoveryThread discoveryThread = (DiscoveryThread)this.discoveryThreads[guidDiscovery];
+            DiscoveryThread discoveryThread;
+            lock (this.discoveryThreads)
+                discoveryThread = (DiscoveryThread)this.discoveryThreads[guidDiscovery];
             if (discoveryThread != null)
             {
                 try
@@ -689,7 +702,8 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
                     // the entry stays in the table.
                     discoveryThread.Dispose();
 
-                    this.discoveryThreads.Remove(guidDiscovery);
+                    lock (this.discoveryThreads)
+                        this.discoveryThreads.Remove(guidDiscovery);
                 }
                 catch (NotSupportedException ex)
                 {
@@ -735,24 +749,27 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
             {
                 EventDiscoveryNodeDiscovered eventDiscoveryNodeDiscovered = (EventDiscoveryNodeDiscovered)theEvent;
 
-                //Do not process the IP Address if it has already been resolved once, recently
-                if (!listenerProcessedIPAddresses.ContainsKey(eventDiscoveryNodeDiscovered.DiscoveredNode.AddressIpv4.ToString()))
+                // Pool threads record addresses under this lock, so the reads take it as well.
+                lock (listenerProcessedIPAddresses)
                 {
-                    // Addresses not recorded as unresolved go to the pool; OnEvent itself does no
-                    // resolving.
-                    processNodeThreadPool.QueueUserWorkItem(new WaitCallback(ProcessDiscoveredNode), eventDiscoveryNodeDiscovered);
-                }
-                else
-                {
-                    // A recorded address is skipped until more than a day has passed. The entry
-                    // expires only when another event for it arrives, and that event is itself
-                    // dropped. Example: recorded Monday 10:00, an event Tuesday 10:01 removes the
-                    // entry, and the next event is queued.
-                    DateTime discoveryPushDate = listenerProcessedIPAddresses[eventDiscoveryNodeDiscovered.DiscoveredNode.AddressIpv4.ToString()];
-                    if (discoveryPushDate.AddDays(1) < DateTime.Now)
+                    //Do not process the IP Address if it has already been resolved once, recently
+                    if (!listenerProcessedIPAddresses.ContainsKey(eventDiscoveryNodeDiscovered.DiscoveredNode.AddressIpv4.ToString()))
                     {
-                        lock (listenerProcessedIPAddresses)
+                        // Addresses not recorded as unresolved go to the pool; OnEvent itself does no
+                        // resolving.
+                        processNodeThreadPool.QueueUserWorkItem(new WaitCallback(ProcessDiscoveredNode), eventDiscoveryNodeDiscovered);
+                    }
+                    else
+                    {
+                        // A recorded address is skipped until more than a day has passed. The entry
+                        // expires only when another event for it arrives, and that event is itself
+                        // dropped. Example: recorded Monday 10:00, an event Tuesday 10:01 removes the
+                        // entry, and the next event is queued.
+                        DateTime discoveryPushDate = listenerProcessedIPAddresses[eventDiscoveryNodeDiscovered.DiscoveredNode.AddressIpv4.ToString()];
+                        if (discoveryPushDate.AddDays(1) < DateTime.Now)
+                        {
                             listenerProcessedIPAddresses.Remove(eventDiscoveryNodeDiscovered.DiscoveredNode.AddressIpv4.ToString());
+                        }
                     }
                 }
             }

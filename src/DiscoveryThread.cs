@@ -176,11 +176,13 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
                 discoveryThread.Name = (typeof(DiscoveryThread)).FullName + DiscoveryId.ToString();
             }
 
-            // Don't proceed further if discovery is already active
-            if (this.State != DiscoveryState.Active)
+            // Don't proceed further if discovery is already active or its thread has been started
+            if (this.State != DiscoveryState.Active && discoveryThread.ThreadState == System.Threading.ThreadState.Unstarted)
             {
                 try
                 {
+                    // Starting until Run holds the lock, so StopDiscovery can stop a waiting session.
+                    this.state = DiscoveryState.Starting;
                     discoveryThread.Start();
                 }
                 catch (ThreadStartException threadtSE)
@@ -242,8 +244,13 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
                 // it finishes.
                 lock (syncRoot)
                 {
-                    // The state becomes Active only once the lock is held. Until then, a Start
-                    // call on this object still sees the previous state.
+                    // A session stopped while it waited for the lock ends as cancelled without
+                    // running. Otherwise the state becomes Active only once the lock is held.
+                    if (state == DiscoveryState.Stopped)
+                    {
+                        eventRouter.PublishEvent(new EventDiscoveryComplete(guidDiscovery, DiscoveryResult.Cancelled));
+                        return;
+                    }
                     state = DiscoveryState.Active;
                     // send discovery start event before discovery start
                     eventRouter.PublishEvent(new EventDiscoveryStarted(guidDiscovery));
@@ -491,8 +498,9 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
 
                 tracer.Debug("DoResolverMethods() - Finished Queuing all Nodes to Resolve");
 
-                // Wait for all threads to stop
+                // Wait for all threads to stop, or until no item has finished for 6s
                 int waitedTime = -500;
+                int lastProgressTime = 0;
                 do
                 {
                     if (state != DiscoveryState.Active)
@@ -513,12 +521,13 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
                                                                              numElementsProcessed, (int)pct));
                         lastPct = pct;
                         lastProcessedCount = numElementsProcessed;
+                        lastProgressTime = waitedTime + 500;
                     }
                     waitedTime += 500;
-                    if (waitedTime > 5500)
+                    if (waitedTime - lastProgressTime > 5500)
                     {
                         tracer.Debug(
-                    "DoResolverMethods() - Waiting time for Resolver is more than 6s. Don't wait it any more.");
+                    "DoResolverMethods() - No progress of the Resolver for more than 6s. Don't wait it any more.");
                         break;
                     }
                 } while (!pool.WaitForAllItems(500));

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using IXVEVO.Imaging.Wjp.Communication.Protocol.Dns;
 using IXVEVO.Imaging.Wjp.Core.Framework.Utility;
 using IXVEVO.Imaging.Wjp.Discovery.Client;
 using IXVEVO.Imaging.Wjp.Discovery.Library;
@@ -159,8 +160,48 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager.Tests
             Assert.Equal(new[] { "Ping", "Slp" }, node.DiscoveryMethods);
             Assert.Equal(typeof(string), node.ManagedUnitType);
             Assert.Equal(id, node.GuidDiscovery);
-            Assert.NotEqual(default(DateTime), node.TimeResolvedLast);
+            Assert.Equal("resolved", node.Data);
             Assert.Single(this.resolver.Calls);
+        }
+
+        [Fact]
+        public void StartDiscovery_WaitsForAResolutionThatKeepsProgressingPastSixSeconds()
+        {
+            // One resolver thread, 3.5 s a node: the second node is resolved 7 s after queuing.
+            SetConfig("DiscoveryManagerComponent.NumResolverThreads", "1");
+            try
+            {
+                Create();
+                this.component.Register(new TestMethod("Ping", false, "127.0.0.1", "127.0.0.3"));
+                this.resolver.Delay = 3500;
+                Guid id = Guid.NewGuid();
+                this.component.StartDiscovery(Settings("Ping"), id, this.credentials);
+
+                Assert.Equal(DiscoveryResult.Success, this.log.WaitFor<EventDiscoveryComplete>(e => e.GuidDiscovery == id).Result);
+                Assert.Equal(2, Cached().Count);
+                Assert.All(Cached(), n => Assert.Equal("resolved", n.Data));
+            }
+            finally
+            {
+                SetConfig("DiscoveryManagerComponent.NumResolverThreads", null);
+            }
+        }
+
+        [Fact]
+        public void DiscoveryThread_StartedAgainRunsItsSessionOnce()
+        {
+            this.log = new EventLog(this.router);
+            Guid id = Guid.NewGuid();
+            DiscoveryThread thread = new DiscoveryThread(new List<IDiscoveryMethod> { Method("Ping", false, "127.0.0.1") },
+                Settings("Ping"), id, this.credentials, this.router, this.resolver, new DnsResolver(new DnsComponent()),
+                new DbWrapper(new Database()), new PerformanceTuningSettings(), null, null);
+
+            thread.Start();
+            thread.Start();
+            this.log.WaitFor<EventDiscoveryComplete>(e => e.GuidDiscovery == id);
+            thread.Start();
+            thread.Dispose();
+            Assert.Single(this.log.All<EventDiscoveryStarted>(), e => e.GuidDiscovery == id);
         }
 
         [Fact]
@@ -228,6 +269,25 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager.Tests
             Assert.Equal(DiscoveryResult.Cancelled, this.log.WaitFor<EventDiscoveryComplete>(e => e.GuidDiscovery == id).Result);
             Assert.Null(this.component.GetDiscoveries());
             Assert.Empty(Cached());
+        }
+
+        [Fact]
+        public void StopDiscovery_CancelsASessionStillWaitingForTheOneBeforeIt()
+        {
+            Create();
+            TestMethod ping = Method("Ping", true, "127.0.0.1");
+            this.component.Register(ping);
+            this.component.Register(new TestMethod("Slp", false, "127.0.0.3"));
+            Guid first = Guid.NewGuid();
+            Guid second = Guid.NewGuid();
+            this.component.StartDiscovery(Settings("Ping"), first, this.credentials);
+            this.log.WaitFor<EventDiscoveryStarted>(e => e.GuidDiscovery == first);
+
+            this.component.StartDiscovery(Settings("Slp"), second, this.credentials);
+            this.component.StopDiscovery(second);
+            ping.Gate.Set();
+            Assert.Equal(DiscoveryResult.Cancelled, this.log.WaitFor<EventDiscoveryComplete>(e => e.GuidDiscovery == second).Result);
+            Assert.Equal(Loopback, Assert.Single(Cached()).AddressIpv4);
         }
 
         [Fact]

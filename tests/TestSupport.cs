@@ -63,7 +63,8 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager.Tests
     }
 
     /// <summary>
-    /// The caller's resolver: records each call, resolves every address but 127.0.0.2.
+    /// The caller's resolver: records each call, after its delay marks every node but 127.0.0.2
+    /// resolved.
     /// </summary>
     internal class TestResolver : IResolverManager
     {
@@ -71,6 +72,7 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager.Tests
         public ManualResetEventSlim Gate { get; } = new ManualResetEventSlim(true);
         public IDictionary<string, OidType> Oids { get; private set; }
         public IEnumerable<string> Models { get; private set; }
+        public int Delay { get; set; }
 
         public NetworkNode ResolveNode(NetworkNode node, CredentialList credentials)
         {
@@ -85,9 +87,10 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager.Tests
             this.Oids = oidCollection;
             this.Models = supportedDeviceModelCollection;
             this.Gate.Wait();
+            Thread.Sleep(this.Delay);
             if (IPAddress.Parse("127.0.0.2").Equals(node.AddressIpv4))
                 return null;
-            node.TimeResolvedLast = DateTime.Now;
+            node.Data = "resolved";
             return node;
         }
 
