@@ -27,8 +27,8 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
         private DiscoverySettingsCollection settings;
 
         private static object syncRoot = new object();
-        private List<IDiscoveryMethod> testMethods;
-        private IResolverManager rm;
+        private List<IDiscoveryMethod> discoveryMethods;
+        private IResolverManager resolverManager;
         /// <summary>
         /// The size above which queuing waits for the pool to drain. It is not the pool's thread
         /// count.
@@ -42,7 +42,7 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
         private const int NUM_RESOLVER_THREADS = 10; // Default
         private const int NUM_HOSTNAME_RESOLVER_THREADS = 30; // Default
         private Thread discoveryThread;
-        private bool diposed = false;
+        private bool disposed = false;
         private IEventRouter eventRouter;
         private DbWrapper dbWrapper;
         private DnsResolver dnsResolver;
@@ -56,29 +56,29 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
         /// <summary>
         /// Allocates and initializes a DiscoveryThread object from the caller-supplied argument
         /// </summary>
-        /// <param name="testMethods">methods you can use to discover</param>
+        /// <param name="discoveryMethods">methods you can use to discover</param>
         /// <param name="settings">Thread-specific info</param>
         /// <param name="id">ID of the discovery</param>
         /// <param name="credentials">Credentials for discovery</param>
         /// <param name="eventRouter"> Event Router</param>
-        public DiscoveryThread(List<IDiscoveryMethod> testMethods, DiscoverySettingsCollection settings, Guid id,
+        public DiscoveryThread(List<IDiscoveryMethod> discoveryMethods, DiscoverySettingsCollection settings, Guid id,
                                CredentialList credentials, IEventRouter eventRouter,
                                IResolverManager resolverMgr, DnsResolver dnsResolver, DbWrapper dbWrapper,
                                PerformanceTuningSettings performanceTuningSettings,
                                IDictionary<string, OidType> oidCollection, IEnumerable<String> hpSupportedDeviceModelCollection)
         {
-            Guard.ArgumentNotNull(testMethods, "testMethods");
+            Guard.ArgumentNotNull(discoveryMethods, "discoveryMethods");
             Guard.ArgumentNotNull(settings, "settings");
             Guard.ArgumentNotNull(credentials, "credentials");
             Guard.ArgumentNotNull(eventRouter, "eventRouter");
             Guard.ArgumentNotNull(resolverMgr, "resolverMgr");
             Guard.ArgumentNotNull(performanceTuningSettings, "performanceTuningSettings");
-            Guard.ArgumentNotNull(dbWrapper, "database");
+            Guard.ArgumentNotNull(dbWrapper, "dbWrapper");
             Guard.ArgumentNotNull(dnsResolver, "dnsResolver");
 
             this.eventRouter = eventRouter;
-            this.rm = resolverMgr;
-            this.testMethods = testMethods;
+            this.resolverManager = resolverMgr;
+            this.discoveryMethods = discoveryMethods;
 
             tracer = InstrumentationFactory.CreateTracer(typeof (DiscoveryThread));
 
@@ -150,7 +150,7 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
             if (disposing == true)
             {
                 // dispose managed resources
-                if (this.diposed == false && this.discoveryThread != null)
+                if (this.disposed == false && this.discoveryThread != null)
                 {
                     // Waits only if the worker is in the Running state. A thread that is sleeping
                     // or blocked reports a different state and is not joined.
@@ -160,7 +160,7 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
                     }
                 }
 
-                this.diposed = true;
+                this.disposed = true;
             }
         }
 
@@ -185,10 +185,10 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
                     this.state = DiscoveryState.Starting;
                     discoveryThread.Start();
                 }
-                catch (ThreadStartException threadtSE)
+                catch (ThreadStartException threadStartE)
                 {
-                    tracer.Error("ThreadStartException occurred in DiscoveryThread.Start()", threadtSE);
-                    throw new DiscoveryException("ThreadStartException occurred in DiscoveryThread.Start()", threadtSE);
+                    tracer.Error("ThreadStartException occurred in DiscoveryThread.Start()", threadStartE);
+                    throw new DiscoveryException("ThreadStartException occurred in DiscoveryThread.Start()", threadStartE);
                 }
                 catch (SecurityException securityE)
                 {
@@ -421,8 +421,8 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
 
         internal NetworkNodeCollection DoResolverMethods(NetworkNodeCollection newNodesToResolve)
         {
-            Stopwatch s = new Stopwatch();
-            s.Start();
+            Stopwatch stopwatch = new Stopwatch();
+            stopwatch.Start();
             
             NetworkNodeCollection resolvedNodesList = new NetworkNodeCollection();
 
@@ -548,8 +548,8 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
                                                                      newNodesToResolve.Count, 100));                
             }
 
-            s.Stop();
-            tracer.Debug("DoResolverMethods() - EXIT. TimeSpan: " + s.Elapsed);
+            stopwatch.Stop();
+            tracer.Debug("DoResolverMethods() - EXIT. TimeSpan: " + stopwatch.Elapsed);
 
             return resolvedNodesList;
         }
@@ -605,8 +605,8 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
         /// <param name="data">arguments as found in the ResolverData class</param>
         internal void DoResolverMethodsWorkItem(Object data)
         {
-            Stopwatch s = new Stopwatch();
-            s.Start();
+            Stopwatch stopwatch = new Stopwatch();
+            stopwatch.Start();
             // Arguments for thread
 
             try
@@ -627,7 +627,7 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
                     return;
                 }
 
-                resolvedNode = rm.ResolveNode(discoveredNode, credentials, oidCollection, hpSupportedDeviceModelCollection);
+                resolvedNode = resolverManager.ResolveNode(discoveredNode, credentials, oidCollection, hpSupportedDeviceModelCollection);
 
                 if (resolvedNode != null)
                 {
@@ -640,9 +640,9 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
                     }
                }
 
-                s.Stop();
+                stopwatch.Stop();
                 // The timing is logged at Fatal level, once for every resolved item.
-                tracer.Fatal("DoResolverMethodsWorkItem() - TimeSpan: " + s.Elapsed);
+                tracer.Fatal("DoResolverMethodsWorkItem() - TimeSpan: " + stopwatch.Elapsed);
             }
             // Catch discovery exceptions
             catch (DiscoveryException discoveryE)
@@ -865,27 +865,27 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
         /// <param name="setting"> Discovery Method settings such as subnets etc</param>
         private DiscoveryMethodThread DoDiscoveryMethod(DiscoverySettings setting)
         {
-            Thread tThread = null;
+            Thread methodThread = null;
 
-            IDiscoveryMethod pTestm = null;
+            IDiscoveryMethod method = null;
 
             // Get discovery method from list
 
-            if (testMethods != null)
+            if (discoveryMethods != null)
             {
                 // The first method whose MethodName matches the setting is used. An unknown name
                 // throws, and the caller skips that setting.
-                foreach (IDiscoveryMethod discoveryMethod in testMethods)
+                foreach (IDiscoveryMethod discoveryMethod in discoveryMethods)
                 {
                     if (discoveryMethod.MethodName == setting.DiscoveryMethodName)
                     {
-                        pTestm = discoveryMethod;
+                        method = discoveryMethod;
                         break;
                     }
                 }
             }
 
-            if (pTestm == null)
+            if (method == null)
             {
                 throw new DiscoveryException("DoDiscoveryMethod() - Discovery Method was not found : " +
                                              setting.DiscoveryMethodName);
@@ -895,12 +895,12 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
             {
 
                 // Kick off thread - - - - - - -
-                DiscoveryMethodThread discoveryMethodThread = new DiscoveryMethodThread(pTestm, setting, credentials);
+                DiscoveryMethodThread discoveryMethodThread = new DiscoveryMethodThread(method, setting, credentials);
 
-                tThread = new Thread(new ThreadStart(discoveryMethodThread.Start));
-                tThread.IsBackground = true;
-                tThread.Name = (typeof(DiscoveryMethodThread)).FullName;
-                tThread.Start();
+                methodThread = new Thread(new ThreadStart(discoveryMethodThread.Start));
+                methodThread.IsBackground = true;
+                methodThread.Name = (typeof(DiscoveryMethodThread)).FullName;
+                methodThread.Start();
                 return discoveryMethodThread;
             }
             catch (SocketException se)
@@ -916,7 +916,7 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
             finally
             {
                 // Wait to allow thread to die gracefully but 2s should be long enough
-                if (tThread != null && tThread.IsAlive == true && tThread.Join(2000) == false)
+                if (methodThread != null && methodThread.IsAlive == true && methodThread.Join(2000) == false)
                 {
                     tracer.Warning("DoDiscoveryMethod() - DiscoveryMethodThread did not terminate on Join()");
                 }
