@@ -34,7 +34,6 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
         /// Initializes an instance of the <see cref="ProtocolHelper"/> class.
         /// </summary>
         public ProtocolHelper()
-            : base()
         {
             try
             {
@@ -121,7 +120,7 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
         /// <param name="enabled">Value to indicate if it should be set enabled or not</param>
         private void SetConfig(Protocol protocol, bool enabled)
         {
-            ConfigurationHelper hlpr = ConfigurationHelper.Instance;
+            ConfigurationHelper configHelper = ConfigurationHelper.Instance;
             ConfigurationItemString configItem = null;
             switch (protocol)
             {
@@ -132,12 +131,12 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
                     // bool.ToString() writes "True" or "False", which Convert.ToBoolean in
                     // GetConfig reads back.
                     configItem.StringValue = enabled.ToString();
-                    hlpr.SetConfigurationItem(configItem);
+                    configHelper.SetConfigurationItem(configItem);
                     break;
                 case Protocol.LargeSubnetDiscovery:
                     configItem = new ConfigurationItemString("DiscoveryManagerComponent.LargeSubnetDiscovery", null);
                     configItem.StringValue = enabled.ToString();
-                    hlpr.SetConfigurationItem(configItem);
+                    configHelper.SetConfigurationItem(configItem);
                     break;
             }
         }
@@ -149,13 +148,13 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
         /// <returns>True or False from the configuration</returns>
         private bool GetConfig(Protocol protocol)
         {
-            ConfigurationHelper hlpr = ConfigurationHelper.Instance;
+            ConfigurationHelper configHelper = ConfigurationHelper.Instance;
             bool configEnabled = false;
             ConfigurationItemString configItem = null;
             switch (protocol)
             {
                 case Protocol.SnmpV3:
-                    configItem = (ConfigurationItemString)hlpr.GetConfigurationItem("DiscoveryManagerComponent.Snmpv3Enabled");
+                    configItem = configHelper.GetConfigurationItem("DiscoveryManagerComponent.Snmpv3Enabled");
                     if (configItem != null && configItem.StringValue != null)
                     {
                         try
@@ -179,7 +178,7 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
 
                     break;
                 case Protocol.LargeSubnetDiscovery:
-                    configItem = (ConfigurationItemString)hlpr.GetConfigurationItem("DiscoveryManagerComponent.LargeSubnetDiscovery");
+                    configItem = configHelper.GetConfigurationItem("DiscoveryManagerComponent.LargeSubnetDiscovery");
                     if (configItem != null && configItem.StringValue != null)
                     {
                         try
