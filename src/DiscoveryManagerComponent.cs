@@ -427,7 +427,7 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
                     if (threadArray == null)
                         threadArray = new ArrayList();
                 
-                    threadArray.Add(((DiscoveryThread)enumerator.Value));
+                    threadArray.Add(enumerator.Value);
                 }
             }
 

@@ -482,7 +482,7 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
                         // Scaled to 99 rather than 100 so the 100% event is only sent after the
                         // wait loop ends. For example, 25 of 50 nodes gives 49.5, which is
                         // reported as 49.
-                        pct = (double)numElementsProcessed / (double)newNodesToResolve.Count * 99;
+                        pct = (double)numElementsProcessed / newNodesToResolve.Count * 99;
                     }
 
                     // An event is only published when the percentage or the processed count has
@@ -512,7 +512,7 @@ namespace IXVEVO.Imaging.Wjp.Discovery.Manager
                     double pct = 0;
                     if (newNodesToResolve.Count > 0)
                     {
-                        pct = (double)numElementsProcessed / (double)newNodesToResolve.Count * 99;
+                        pct = (double)numElementsProcessed / newNodesToResolve.Count * 99;
                     }
 
                     if (!lastPct.Equals(pct) || lastProcessedCount != numElementsProcessed)
